@@ -12,6 +12,7 @@
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Email_Manager_Pro.Models.VerifierModels;

@@ -1,0 +1,9 @@
+/*
+ * The General Settings page of the settings window, showing its title.
+ */
+namespace Email_Manager_Pro.Views.SettingsPages;
+
+public partial class GeneralSettingsPage
+{
+    public GeneralSettingsPage() => InitializeComponent();
+}

@@ -1,0 +1,9 @@
+/*
+ * The Splitter screen; its view model is its DataContext, set by the main window.
+ */
+namespace Email_Manager_Pro.Views;
+
+public partial class SplitterPage
+{
+    public SplitterPage() => InitializeComponent();
+}
