@@ -39,7 +39,6 @@ namespace Email_Manager_Pro.ViewModels
 
         [ObservableProperty]
         bool isSearchBodyChecked;
-        AccountExtractorServer ? imapServer;
         [ObservableProperty]
         int numberOfInboxSearched;
         [ObservableProperty]
@@ -368,8 +367,6 @@ namespace Email_Manager_Pro.ViewModels
                     inMemoryServerSettingModels = extractorWindow.InMemoryServerSettingModels;
                 }
 
-                imapServer ??= new AccountExtractorServer();
-                imapServer.ShowDialog();
                 // An empty list leaves the current accounts and settings unchanged.
                 if (inMemoryServerSettingModels.Count > 0)
                 {

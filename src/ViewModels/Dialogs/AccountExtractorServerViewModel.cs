@@ -1,9 +1,9 @@
 /*
  * Collects a list of mailbox server accounts in a dialog. The constructor wires three commands and
  * seeds the bound collection with one sample row. Add appends blank rows for the user to fill in.
- * Save copies the bound rows into InMemoryServerSettingModels before closing, while Cancel only
- * closes. Within this class that list is filled only by Save, so a caller reading it after the
- * window closes finds it empty if the user cancelled.
+ * Save copies the bound rows into InMemoryServerSettingModels and closes with DialogResult true,
+ * while Cancel only closes. Within this class that list is filled only by Save, so a caller
+ * reading it after the window closes finds it empty if the user cancelled.
  */
 using System.Collections.ObjectModel;
 using System.Windows;
@@ -62,6 +62,7 @@ internal partial class AccountExtractorServerViewModel : ObservableObject
             // ToList takes a snapshot of which rows exist, so later adds to the bound collection
             // do not change the saved list, though the AccountModel objects themselves are shared.
             InMemoryServerSettingModels = ServerSettingModels.ToList();
+            window.DialogResult = true;
             window.Close();
         }
         catch (Exception ex)
