@@ -94,8 +94,8 @@ namespace Email_Manager_Pro.Services.MailerFunctions
         /// Connects and logs in, with one 10-second timeout covering both steps together. MailKit's
         /// Auto option picks the TLS mode from the port and what the server offers. A timeout
         /// arrives as OperationCanceledException and is rethrown, which ends the caller's worker.
-        /// Any other failure is logged and shown to the user, and the method returns normally
-        /// without rethrowing.
+        /// Any other failure is logged, shown to the user and rethrown, so that account's worker
+        /// ends without taking a row and the other accounts send the rest.
         /// </summary>
         public async Task ConnectAndAuthenticateSmtpClient(SmtpClient client,
             SmtpSettingModel currentSmtpServer, CancellationToken cancellationToken)
@@ -122,6 +122,7 @@ namespace Email_Manager_Pro.Services.MailerFunctions
                 ErrorLogger.LogError(connectionError);
                 CustomDialogService.ShowMessage(
                     "Failed to authenticate with the SMTP server. Please check your settings and try again.");
+                throw;
             }
         }
 
