@@ -4,7 +4,6 @@
  * only and stays out of the saved JSON.
  */
 using System.Text.Json.Serialization;
-using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Email_Manager_Pro.Models.BulkMailerModels.ProMailerModels;
@@ -23,9 +22,13 @@ public partial class SmtpSettingModel : ObservableObject
     private string smtpServer;
     [ObservableProperty]
     private bool smtpValid;
+    /// <summary>
+    /// Holds the Brush the SMTP dialog sets, typed object so the model names no WPF type and its
+    /// account list can be read and written where WPF is absent.
+    /// </summary>
     [ObservableProperty]
     [property: JsonIgnore]
-    private Brush smtpValidCheckBoxColor;
+    private object smtpValidCheckBoxColor;
     [ObservableProperty]
     private int totalLimit;
     [ObservableProperty]
