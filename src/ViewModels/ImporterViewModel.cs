@@ -347,10 +347,6 @@ namespace Email_Manager_Pro.ViewModels
                 ErrorLogger.LogError(ex);
                 _ = CustomDialogService.ShowMessage(message: "An error occurred while stopping the email sending process.");
             }
-            finally
-            {
-                StopImport = false;
-            }
         }
 
         /// <summary>
@@ -615,6 +611,7 @@ namespace Email_Manager_Pro.ViewModels
 
                 // Counters are reset only after validation and the tag prompt have passed.
                 IsImporting = true;
+                StopImport = false;
                 BadEmail = 0;
                 NewEmailCount = 0;
                 Counter = 0;
