@@ -139,7 +139,6 @@ public class ExtractorTests
     }
 
     [Fact]
-    [Trait("Category", "MailHost")]
     public async Task ImapAndPopFindHeaderAddressesAndBodyAddressesOnlyWhenAsked()
     {
         string from = Unique("from"), cc = Unique("cc"), reply = Unique("reply"), inBody = Unique("body");
