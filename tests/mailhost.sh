@@ -123,7 +123,8 @@ service auth {
   }
 }
 EOF
-    $run dovecot -c "$DIR/dovecot.conf"
+    # Its stderr goes to its log, so a caller reading our output is not held open by the daemon.
+    $run dovecot -c "$DIR/dovecot.conf" 2>>"$DIR/dovecot.log"
 }
 
 case "${1:-}" in
