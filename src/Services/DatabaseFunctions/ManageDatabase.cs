@@ -29,14 +29,7 @@ internal class ManageDatabase
             .ToList();
 
         using var connection = OpenShard(email);
-        var insertColumns = columns.Prepend("Email").Append("Email_DateAdded").Concat(stamps);
-        var insertValues = columns.Select((_, i) => $"@Value{i}").Prepend("@Email")
-            .Concat(Enumerable.Repeat("datetime('now')", stamps.Count + 1));
-        using var insertCommand = new SQLiteCommand(
-            $"INSERT INTO Email_Data ({string.Join(", ", insertColumns)}) VALUES ({string.Join(", ", insertValues)}) " +
-            "ON CONFLICT(Email) DO NOTHING", connection);
-        AddParameters(insertCommand, email, columns, columnsValues);
-        if (await insertCommand.ExecuteNonQueryAsync() > 0) return true;
+        if (InsertIfNew(connection, email, columns, columnsValues, stamps.Prepend("Email_DateAdded")) > 0) return true;
 
         if (columns.Count == 0) return false;
         var setClauses = columns.Select((column, i) => $"{column} = @Value{i}")
@@ -56,14 +49,7 @@ internal class ManageDatabase
     {
         var columns = CheckedColumns(columnsValues.Keys);
         using var connection = OpenShard(email);
-        var insertColumns = columns.Prepend("Email").Append("Email_DateAdded").Append("Extractor_Date");
-        var insertValues = columns.Select((_, i) => $"@Value{i}").Prepend("@Email")
-            .Append("datetime('now')").Append("datetime('now')");
-        using var command = new SQLiteCommand(
-            $"INSERT INTO Email_Data ({string.Join(", ", insertColumns)}) VALUES ({string.Join(", ", insertValues)}) " +
-            "ON CONFLICT(Email) DO NOTHING", connection);
-        AddParameters(command, email, columns, columnsValues);
-        command.ExecuteNonQuery();
+        InsertIfNew(connection, email, columns, columnsValues, ["Email_DateAdded", "Extractor_Date"]);
     }
 
     /// <summary>
@@ -159,6 +145,24 @@ internal class ManageDatabase
         var unknown = columns.FirstOrDefault(name => !schema.Contains(name));
         if (unknown != null) throw new ArgumentException($"Email_Data has no column {unknown}.");
         return columns;
+    }
+
+    /// <summary>
+    /// Inserts the address with its columns, the date columns stamped now, unless its shard holds
+    /// it already; returns how many rows were inserted (1 or 0).
+    /// </summary>
+    private static int InsertIfNew(SQLiteConnection connection, string email, List<string> columns,
+        Dictionary<string, string> columnsValues, IEnumerable<string> dateColumns)
+    {
+        var dates = dateColumns.ToList();
+        var insertColumns = columns.Prepend("Email").Concat(dates);
+        var insertValues = columns.Select((_, i) => $"@Value{i}").Prepend("@Email")
+            .Concat(dates.Select(_ => "datetime('now')"));
+        using var command = new SQLiteCommand(
+            $"INSERT INTO Email_Data ({string.Join(", ", insertColumns)}) VALUES ({string.Join(", ", insertValues)}) " +
+            "ON CONFLICT(Email) DO NOTHING", connection);
+        AddParameters(command, email, columns, columnsValues);
+        return command.ExecuteNonQuery();
     }
 
     private static void AddParameters(SQLiteCommand command, string email, List<string> columns,
