@@ -5,34 +5,61 @@
  */
 using System.Collections.ObjectModel;
 using System.Data;
+using CommunityToolkit.Mvvm.Input;
 using Email_Manager_Pro.Models.ExporterModels;
 using Email_Manager_Pro.Services.DatabaseFunctions;
 using Email_Manager_Pro.Services.GeneralFunctions;
+using Email_Manager_Pro.ViewModels;
 
 namespace Email_Manager_Pro.Tests;
 
 [Collection("Store")]
 public class ManageDatabaseTests
 {
+    /// <summary>
+    /// Goes through the screen's view model. A window's buttons read themselves when told their
+    /// command changed, which WPF allows only on the thread that runs the command.
+    /// </summary>
     [Fact]
-    public void DatabasePagesWalkEveryShardInIdOrder()
+    public async Task DatabasePageWalksEveryShardInIdOrderWithNextAndPrevious()
     {
         using var store = new FreshStore();
         var helper = new SaveToDatabaseHelper();
         var emails = Enumerable.Range(1, 12).Select(i => $"page{i}@example.test").ToList();
         emails.ForEach(email => helper.InsertIntoExtractorData(email, 3, "file.txt"));
         Assert.True(emails.Select(CreateDatabase.GetShardDatabaseName).Distinct().Count() > 1);
+        var viewModel = new DatabaseViewModel { PageSize = 5 };
+        var raisedOn = new List<int>();
+        EventHandler record = (_, _) => raisedOn.Add(Environment.CurrentManagedThreadId);
+        viewModel.NextDataCommand.CanExecuteChanged += record;
+        viewModel.PreviousDataCommand.CanExecuteChanged += record;
+        // Each load clears the table shown before, so the rows are copied out as they are shown.
+        List<(string Email, int Id)> Shown() => viewModel.EmailsDataItems.AsEnumerable()
+            .Select(r => (r.Field<string>("Email"), Convert.ToInt32(r["Email_Id"]))).ToList();
+        var pages = new List<List<(string Email, int Id)>> { Shown() };
 
-        var page1 = SelectFromDatabase.SelectEmailsForDatabase(5, 1);
-        var page2 = SelectFromDatabase.SelectEmailsForDatabase(5, 2);
-        var page3 = SelectFromDatabase.SelectEmailsForDatabase(5, 3);
-        var rows = page1.AsEnumerable().Concat(page2.AsEnumerable()).Concat(page3.AsEnumerable()).ToList();
+        async Task<List<(string Email, int Id)>> Run(IAsyncRelayCommand command, int page)
+        {
+            raisedOn.Clear();
+            int commandThread = Environment.CurrentManagedThreadId;
+            await command.ExecuteAsync(null);
+            Assert.Equal(page, viewModel.CurrentPage);
+            Assert.NotEmpty(raisedOn);
+            Assert.All(raisedOn, id => Assert.Equal(commandThread, id));
+            pages.Add(Shown());
+            return pages[^1];
+        }
 
-        Assert.Equal(new[] { 5, 5, 2 }, new[] { page1.Rows.Count, page2.Rows.Count, page3.Rows.Count });
-        Assert.Equal(emails.OrderBy(e => e), rows.Select(r => r.Field<string>("Email")).OrderBy(e => e));
-        var ids = rows.Select(r => Convert.ToInt32(r["Email_Id"])).ToList();
-        Assert.Equal(ids.Order(), ids);
-        Assert.Equal(12, ManageDatabase.GetRowCountOfTable());
+        var second = await Run(viewModel.NextDataCommand, 2);
+        await Run(viewModel.NextDataCommand, 3);
+        Assert.False(viewModel.NextDataCommand.CanExecute(null));
+        Assert.Equal(second, await Run(viewModel.PreviousDataCommand, 2));
+
+        Assert.Equal(new[] { 5, 5, 2, 5 }, pages.Select(p => p.Count));
+        var rows = pages.Take(3).SelectMany(p => p).ToList();
+        Assert.Equal(emails.Order(), rows.Select(r => r.Email).Order());
+        Assert.Equal(rows.Select(r => r.Id).Order(), rows.Select(r => r.Id));
+        Assert.Equal(12, viewModel.TotalEmailCounter);
     }
 
     [Fact]

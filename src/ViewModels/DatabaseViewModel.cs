@@ -74,20 +74,18 @@ public partial class DatabaseViewModel : ObservableObject, ISaveDefaultData
     /// <summary>
     ///     Method for next data
     /// </summary>
-    private async Task NextData()
+    private Task NextData()
     {
-        await Task.Run(() =>
+        try
         {
-            try
-            {
-                CurrentPage = ++CurrentPage;
-                LoadEmailsForCurrentPage();
-            }
-            catch (Exception exception)
-            {
-                ErrorLogger.LogError(exception);
-            }
-        });
+            CurrentPage = ++CurrentPage;
+            LoadEmailsForCurrentPage();
+        }
+        catch (Exception exception)
+        {
+            ErrorLogger.LogError(exception);
+        }
+        return Task.CompletedTask;
     }
 
     public void SaveDefaultData()
@@ -104,20 +102,18 @@ public partial class DatabaseViewModel : ObservableObject, ISaveDefaultData
     /// <summary>
     ///     Method for previous data
     /// </summary>
-    private async Task PreviousData()
+    private Task PreviousData()
     {
-        await Task.Run(() =>
+        try
         {
-            try
-            {
-                CurrentPage = --CurrentPage;
-                LoadEmailsForCurrentPage();
-            }
-            catch (Exception exception)
-            {
-                ErrorLogger.LogError(exception);
-            }
-        });
+            CurrentPage = --CurrentPage;
+            LoadEmailsForCurrentPage();
+        }
+        catch (Exception exception)
+        {
+            ErrorLogger.LogError(exception);
+        }
+        return Task.CompletedTask;
     }
 
     /// <summary>

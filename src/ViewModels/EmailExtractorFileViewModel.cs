@@ -209,13 +209,13 @@ namespace Email_Manager_Pro.ViewModels
 
                 if (System.IO.File.Exists(FileOrFolderLocation))
                 {
-                    // The search calls are not awaited. The completion message below is shown only
-                    // after they return.
-                    searchFileService.SearchEmailsInFile(FileOrFolderLocation, cancellationToken);
+                    // The search runs on a pool thread, so the window stays free for Pause and Stop.
+                    // It is awaited, so the completion message below is shown only after it ends.
+                    await Task.Run(() => searchFileService.SearchEmailsInFile(FileOrFolderLocation, cancellationToken));
                 }
                 else if (System.IO.Directory.Exists(FileOrFolderLocation))
                 {
-                    searchFileService.SearchEmailsInFolder(FileOrFolderLocation, cancellationToken);
+                    await Task.Run(() => searchFileService.SearchEmailsInFolder(FileOrFolderLocation, cancellationToken));
                 }
                 else
                 {

@@ -21,7 +21,12 @@ internal class ImporterFunctions
 {
     private readonly IImporterServiceContract viewModel;
 
-    public ImporterFunctions(IImporterServiceContract viewModel) => this.viewModel = viewModel;
+    public ImporterFunctions(IImporterServiceContract viewModel)
+    {
+        this.viewModel = viewModel;
+        // .xls files keep their text in old code pages, which .NET reads only with this provider.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    }
 
     /// <summary>
     /// A stray quote inside a field is read as text rather than ending the whole file.
@@ -41,8 +46,6 @@ internal class ImporterFunctions
     /// </summary>
     public int PrepareExcelFile(Dictionary<string, string> mappings, string filePath, List<string> allEmailList, bool containHeader, CancellationToken cancellationToken)
     {
-        // .xls files keep their text in old code pages, which .NET reads only with this provider.
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         using FileStream stream = File.Open(filePath, FileMode.Open, FileAccess.Read);
         using IExcelDataReader reader = ExcelReaderFactory.CreateReader(stream);
         DataTable sheet = reader.AsDataSet(new ExcelDataSetConfiguration()).Tables[0];
