@@ -60,6 +60,10 @@ public class ManageDatabaseTests
         Assert.Equal(emails.Order(), rows.Select(r => r.Email).Order());
         Assert.Equal(rows.Select(r => r.Id).Order(), rows.Select(r => r.Id));
         Assert.Equal(12, viewModel.TotalEmailCounter);
+        // Paging leaves no shard file open once the pooled connections are let go.
+        System.Data.SQLite.SQLiteConnection.ClearAllPools();
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"),
+            fd => new FileInfo(fd).LinkTarget?.StartsWith(StorageFolder.AppdataFolder) == true);
     }
 
     [Fact]

@@ -71,6 +71,10 @@ namespace Email_Manager_Pro.ViewModels
         public IRelayCommand ? StopSearchCommand { get; }
         readonly SaveToDatabaseHelper saveToDatabaseHelper = new();
         /// <summary>
+        /// Taken while an address is numbered, because the accounts' tasks report at the same time.
+        /// </summary>
+        readonly object counterLock = new();
+        /// <summary>
         /// The commands are created first so that NotifyAppButton can reach them, and
         /// LoadDefaultData runs last to set IsSearchBodyChecked from saved data.
         /// </summary>
@@ -98,9 +102,10 @@ namespace Email_Manager_Pro.ViewModels
                 List<FoundEmailModel> foundEmailCollection = [];
                 foreach (var EmailResultItem in emailResult)
                 {
-                    Counter++;
+                    int no;
+                    lock (counterLock) no = ++Counter;
 
-                    var emailResultModel = new FoundEmailModel { No = Counter, Email = EmailResultItem, Server = server };
+                    var emailResultModel = new FoundEmailModel { No = no, Email = EmailResultItem, Server = server };
                     foundEmailCollection.Add(emailResultModel);
                     saveToDatabaseHelper.InsertIntoExtractorData(EmailResultItem, 4, server, 0);
 
@@ -282,12 +287,12 @@ namespace Email_Manager_Pro.ViewModels
                 foreach (var item in ExtractorDataItems)
                     data.Rows.Add(item.No.HasValue ? (object)item.No.Value : DBNull.Value, item.Email ?? string.Empty, item.Server ?? string.Empty);
 
-                FileAndFolderService.ExportDataTable(data);
+                await FileAndFolderService.ExportDataTable(data);
             }
 
             catch (Exception ex)
             {
-                ErrorLogger.LogError(ex);
+                _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
             }
         }
 
@@ -350,6 +355,8 @@ namespace Email_Manager_Pro.ViewModels
             // services through the token they were given.
             cancellationTokenSource?.Cancel();
             StopSearch = true;
+            // A search stopped while paused must not leave the next one waiting in the pause loop.
+            PauseSearch = false;
             NotifyAppButton();
         }
 

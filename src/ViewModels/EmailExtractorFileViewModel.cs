@@ -273,13 +273,12 @@ namespace Email_Manager_Pro.ViewModels
                     exportDataTable.Rows.Add(row);
                 }
 
-                // Export failures are only logged by the catch below, and no message is shown to
-                // the user.
-                FileAndFolderService.ExportDataTable(exportDataTable);
+                // Export failures are logged and shown to the user by the catch below.
+                await FileAndFolderService.ExportDataTable(exportDataTable);
             }
             catch (Exception ex)
             {
-                ErrorLogger.LogError(ex);
+                _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
             }
         }
 
@@ -347,6 +346,8 @@ namespace Email_Manager_Pro.ViewModels
             // finally resets Searching and the buttons.
             cancellationTokenSource?.Cancel();
             StopSearch = true;
+            // A search stopped while paused must not leave the next one waiting in the pause loop.
+            PauseSearch = false;
 
             NotifyAppButton();
         }
@@ -369,8 +370,10 @@ namespace Email_Manager_Pro.ViewModels
         /// </summary>
         private void FileSelector()
         {
-            FileOrFolderLocation = fileAndFolderService.AllFileSelector();
-            if (string.IsNullOrWhiteSpace(FileOrFolderLocation)) return;
+            // A cancelled selector keeps the location chosen before.
+            string location = fileAndFolderService.AllFileSelector();
+            if (string.IsNullOrWhiteSpace(location)) return;
+            FileOrFolderLocation = location;
 
             // Choosing a file resets the folder label, so only one of the two labels shows a path.
             FileName = FileOrFolderLocation;
@@ -383,8 +386,9 @@ namespace Email_Manager_Pro.ViewModels
         /// </summary>
         private void FolderSelector()
         {
-            FileOrFolderLocation = fileAndFolderService.AllFolderSelector();
-            if (string.IsNullOrWhiteSpace(FileOrFolderLocation)) return;
+            string location = fileAndFolderService.AllFolderSelector();
+            if (string.IsNullOrWhiteSpace(location)) return;
+            FileOrFolderLocation = location;
 
             // Mirrors FileSelector: the folder label takes the path and the file label goes back
             // to its prompt.

@@ -30,7 +30,8 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
     private readonly CustomDialogService customDialogService = new();
     /// <summary>
     /// Works as a thread-safe set; the byte value is never read. TryAdd returns false for an
-    /// address already present, so each address is shown once for the life of this view model.
+    /// address already present, so each address is shown once per search. It is also the lock
+    /// under which the parallel page searches number the addresses.
     /// </summary>
     private readonly ConcurrentDictionary<string, byte> processedEmails = new();
     private readonly TimerService timerService;
@@ -132,12 +133,13 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
                 // The database insert runs on the calling thread. The collection add is queued to
                 // the dispatcher because the bound collection must change on the UI thread, and
                 // that add is not awaited.
-                Counter++;
+                int no;
+                lock (processedEmails) no = ++Counter;
 
                 // Create a new ExtractorData item to hold the search result.
                 var emailModel = new FoundEmailModel
                 {
-                    No = Counter,
+                    No = no,
                     Email = email,
                     Url = mainUrl,
                     Depth = currentDepth
@@ -195,8 +197,9 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
             // list.
             Counter = 0; // Reset the email counter.
 
-            // Clear the ExtractorDataItems collection.
+            // Clear the ExtractorDataItems collection and the addresses seen by the last search.
             ExtractorDataItems.Clear();
+            processedEmails.Clear();
 
             // Start the search using the website search service.
             await websiteService.StartWebsiteSearch(urls, DepthToSearch,
@@ -260,8 +263,7 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
         }
         catch (Exception ex)
         {
-            // Export errors are only logged; the user gets no message.
-            ErrorLogger.LogError(ex);
+            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
         }
     }
     #endregion
@@ -329,6 +331,8 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
         cancellationTokenSource?.Cancel();
         // Set after the token is cancelled.
         StopSearch = true; // Set the stop search flag to true.
+        // A search stopped while paused must not leave the next one waiting in the pause loop.
+        PauseSearch = false;
         NotifyAppButton();
     }
 

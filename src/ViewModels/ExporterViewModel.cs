@@ -38,7 +38,7 @@ public partial class ExporterViewModel : ObservableObject, ISaveDefaultData
     public ExporterViewModel()
     {
         StartSearchCommand = new RelayCommand(StartSearch); //StartSearchButton
-        ExportEmailCommand = new RelayCommand(ExportEmail, CanExport); //ExportTxTFileButton
+        ExportEmailCommand = new AsyncRelayCommand(ExportEmail, CanExport); //ExportTxTFileButton
         AddMoreRowCommand = new RelayCommand(AddMoreRow);
 
         LoadDefaultData();
@@ -69,9 +69,16 @@ public partial class ExporterViewModel : ObservableObject, ISaveDefaultData
         return EmailListDataGrid.Rows.Count > 0;
     }
 
-    private void ExportEmail()
+    private async Task ExportEmail()
     {
-        FileAndFolderService.ExportDataTable(EmailListDataGrid);
+        try
+        {
+            await FileAndFolderService.ExportDataTable(EmailListDataGrid);
+        }
+        catch (Exception ex)
+        {
+            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
+        }
     }
 
     private void LoadDefaultData()

@@ -29,13 +29,16 @@ namespace Email_Manager_Pro.ViewModels
         /// <summary>
         /// ConcurrentBag allows adds from several threads at once. It starts with an "email" entry
         /// added by LoadInitialContent, so a count of 1 means no new address has been recorded.
+        /// It is emptied and seeded again at the start of each import, and is also the lock under
+        /// which the parallel row writes count.
         /// </summary>
         private readonly ConcurrentBag<string> newEmailList = new();
         /// <summary>
-        /// Database column names are read once at construction, and the Id column is included.
-        /// Every mapping combo box uses this same list as its items.
+        /// Database column names are read at construction, and the Id column is included; a column
+        /// made by the add-column button is added. Every mapping combo box uses this same
+        /// collection as its items, so boxes already shown see the new column too.
         /// </summary>
-        private readonly List<string> databaseColumns = ManageDatabase.GetTableSchemaToList(ignoreId: false);
+        private readonly ObservableCollection<string> databaseColumns = new(ManageDatabase.GetTableSchemaToList(ignoreId: false));
         /// <summary>
         /// Cleared only when a new file is selected. The same list instance is passed to both the
         /// preparation call and the database import, so importing the same file again reuses it.
@@ -134,7 +137,7 @@ namespace Email_Manager_Pro.ViewModels
             StopImportCommand = new RelayCommand(StopImportButton, CanStop);
             SaveNewEmailCommand = new RelayCommand(SaveNewEmailButton, CanSave);
             DownloadSampleCommand = new RelayCommand(DownloadSampleButton, CanDownloadSample);
-            AddColumnToTableCommand = new RelayCommand(AddColumnToTableButton, CanAddColumn);
+            AddColumnToTableCommand = new AsyncRelayCommand(AddColumnToTableButton, CanAddColumn);
             TagYesButtonCommand = new RelayCommand(TagYesButton, CanTag);
             TagNoButtonCommand = new RelayCommand(TagNoButton);
             timerService = new TimerService(this);
@@ -157,10 +160,13 @@ namespace Email_Manager_Pro.ViewModels
 
         public void IncrementNumberOfEmailImported()
         {
-            Counter++;
+            lock (newEmailList) Counter++;
         }
 
-        public void IncrementNumberOfBadEmails() => BadEmail++;
+        public void IncrementNumberOfBadEmails()
+        {
+            lock (newEmailList) BadEmail++;
+        }
 
         /// <summary>
         /// The work is posted to the WPF dispatcher, so this method can be called from any thread
@@ -179,13 +185,9 @@ namespace Email_Manager_Pro.ViewModels
             });
         }
 
-        /// <summary>
-        /// The bag is never cleared, so addresses from earlier runs stay in it, while NewEmailCount
-        /// restarts at zero on each import.
-        /// </summary>
         public void UpdateNewEmail(string email)
         {
-            NewEmailCount++;
+            lock (newEmailList) NewEmailCount++;
             newEmailList.Add(email);
         }
 
@@ -200,9 +202,10 @@ namespace Email_Manager_Pro.ViewModels
         /// <summary>
         /// The first click reveals the name box and relabels the button. The second click creates
         /// the column if a name was typed, or shows a message if not, and in both cases returns to
-        /// the first step. The task returned by CreateColumn is discarded.
+        /// the first step. Once CreateColumn ends, the columns the table holds now and the list
+        /// lacks are added to it.
         /// </summary>
-        public void AddColumnToTableButton()
+        public async Task AddColumnToTableButton()
         {
             if (!addColumn)
             {
@@ -214,7 +217,12 @@ namespace Email_Manager_Pro.ViewModels
             {
                 if (ColumnName != string.Empty)
                 {
-                    _ = ManageDatabase.CreateColumn(ColumnName);
+                    await ManageDatabase.CreateColumn(ColumnName);
+                    foreach (string column in ManageDatabase.GetTableSchemaToList(ignoreId: false).Except(databaseColumns).ToList())
+                    {
+                        databaseColumns.Add(column);
+                    }
+
                     ColumnNameVisibility = Visibility.Hidden;
                     AddSpecialColumn = "Add Special Column";
                 }
@@ -350,9 +358,8 @@ namespace Email_Manager_Pro.ViewModels
         }
 
         /// <summary>
-        /// Completing the source resumes StartImportButtonAsync, which discards the Boolean result.
-        /// Both buttons therefore continue the import, and CustomTagTextBox is passed as the tag in
-        /// either case.
+        /// Completing the source resumes StartImportButtonAsync. Both buttons continue the import,
+        /// and CustomTagTextBox is passed as the tag only after Yes.
         /// </summary>
         public void TagNoButton()
         {
@@ -564,6 +571,7 @@ namespace Email_Manager_Pro.ViewModels
                 // Capture the mappings from the UI
                 Dictionary<string, string> mappings = [];
                 bool hasTagColumn = false;
+                bool useTag = true;
                 // Rows whose combo box has no selection are left out of the mapping.
                 foreach (StackPanel panel in CsvHeaderValue)
                 {
@@ -603,7 +611,7 @@ namespace Email_Manager_Pro.ViewModels
                     tagCompletionSource = new TaskCompletionSource<bool>();
                     // The method suspends here without blocking the UI thread until one of the tag
                     // buttons completes the source.
-                    _ = await tagCompletionSource.Task;
+                    useTag = await tagCompletionSource.Task;
 
                     AddTag = false;
                     CustomTagVisibility = Visibility.Hidden;
@@ -614,6 +622,8 @@ namespace Email_Manager_Pro.ViewModels
                 StopImport = false;
                 BadEmail = 0;
                 NewEmailCount = 0;
+                newEmailList.Clear();
+                LoadInitialContent();
                 Counter = 0;
                 TotalEmail = 0;
 
@@ -649,7 +659,7 @@ namespace Email_Manager_Pro.ViewModels
                         return;
                 }
                 // Import the email list into the database
-                await Task.Run(() => importerFunctions.ImportToDbWithSemaphoreAsync(allEmailList, CustomTagTextBox, cancellationToken, 100), cancellationToken);
+                await Task.Run(() => importerFunctions.ImportToDbWithSemaphoreAsync(allEmailList, useTag ? CustomTagTextBox : null, cancellationToken, 100), cancellationToken);
             }
             catch (OperationCanceledException)
             {

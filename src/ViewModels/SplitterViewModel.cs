@@ -202,6 +202,12 @@ namespace Email_Manager_Pro.ViewModels
             FileName = newValue;
         }
 
+        partial void OnNumberOfRowChanged(int oldValue, int newValue)
+        {
+            // The row count is CanSplit's other condition.
+            StartTaskCommand.NotifyCanExecuteChanged();
+        }
+
         partial void OnFirstRowContainHeaderChanged(bool oldValue, bool newValue)
         {
             // Turning off the header option also clears the option to repeat it, since there is no

@@ -106,12 +106,12 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
 
     public VerifierViewModel()
     {
-        SelectFileCommand = new RelayCommand(SelectFile);
-        SelectFromDatabaseCommand = new RelayCommand(SelectFromDatabasePopUp);
+        SelectFileCommand = new RelayCommand(SelectFile, CanChangeList);
+        SelectFromDatabaseCommand = new RelayCommand(SelectFromDatabasePopUp, CanChangeList);
         StartVerifierCommand = new AsyncRelayCommand(StartVerifierAsync, CanStart);
         PauseVerifierCommand = new RelayCommand(PauseButton, CanPause);
         StopVerifierCommand = new RelayCommand(StopButton, CanStop);
-        ClearVerifierCommand = new RelayCommand(ClearVerifier);
+        ClearVerifierCommand = new RelayCommand(ClearVerifier, CanChangeList);
         SaveToFileCommand = new AsyncRelayCommand(ExportEmail, CanSave);
         SettingsPopupCommand = new RelayCommand(SettingsPopup);
         // The timer service receives this instance, which implements ITimerServiceContract.
@@ -177,6 +177,14 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
         return Verifying;
     }
 
+    /// <summary>
+    /// The workers index into VerifiedDataItems, so the list is only loaded or cleared between runs.
+    /// </summary>
+    private bool CanChangeList()
+    {
+        return !Verifying;
+    }
+
     private bool CanPause()
     {
         return Verifying;
@@ -225,6 +233,8 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
             // 8 processors and 1000 addresses this gives 32, with 10 addresses it gives 10.
             var degreeOfParallelism = Math.Min(Environment.ProcessorCount * 4, TotalEmail);
             Counter = 0;
+            ValidEmail = 0;
+            InvalidEmail = 0;
 
             // Indexes 0 to TotalEmail-1 map directly onto positions in VerifiedDataItems, so
             // TotalEmail must match the loaded list.
@@ -456,6 +466,8 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
     private void StopButton()
     {
         StopVerifier = true;
+        // A run stopped while paused must not leave the next run waiting in the pause loop.
+        PauseVerifier = false;
         // Only cancels; Verifying, the message and disposal of the source are handled by the
         // finally block of StartVerifierAsync once the workers unwind.
         cancellationTokenSource?.Cancel();
@@ -493,11 +505,11 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
                 dataTable.Rows.Add(newRow);
             }
 
-            FileAndFolderService.ExportDataTable(dataTable);
+            await FileAndFolderService.ExportDataTable(dataTable);
         }
         catch (Exception e)
         {
-            ErrorLogger.LogError(e);
+            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", e);
         }
     }
 

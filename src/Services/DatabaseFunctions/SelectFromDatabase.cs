@@ -49,6 +49,9 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
             DataTable returnTable = new();
             PriorityQueue<(SQLiteDataReader reader, SQLiteConnection connection), int> readerQueue = new();
             List<SQLiteConnection> allConnections = [];
+            // Each shard's reader and then its command, disposed in that order by the finally
+            // block so that no statement keeps a shard file open.
+            List<IDisposable> allReaders = [];
 
             try
             {
@@ -61,7 +64,10 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
                     connection.Open();
                     allConnections.Add(connection);
 
-                    SQLiteDataReader reader = new SQLiteCommand("SELECT * FROM Email_Data ORDER BY Email_Id ASC", connection).ExecuteReader();
+                    SQLiteCommand command = new("SELECT * FROM Email_Data ORDER BY Email_Id ASC", connection);
+                    SQLiteDataReader reader = command.ExecuteReader();
+                    allReaders.Add(reader);
+                    allReaders.Add(command);
                     if (reader.HasRows)
                     {
                         // The column layout comes from the first shard that has rows, and rows
@@ -119,6 +125,7 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
             catch (Exception ex) { ErrorLogger.LogError(ex); }
             finally
             {
+                foreach (IDisposable item in allReaders) item.Dispose();
                 foreach (SQLiteConnection conn in allConnections)
                 {
                     conn.Close();
