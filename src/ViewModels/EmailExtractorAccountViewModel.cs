@@ -287,12 +287,12 @@ namespace Email_Manager_Pro.ViewModels
                 foreach (var item in ExtractorDataItems)
                     data.Rows.Add(item.No.HasValue ? (object)item.No.Value : DBNull.Value, item.Email ?? string.Empty, item.Server ?? string.Empty);
 
-                await FileAndFolderService.ExportDataTable(data);
+                FileAndFolderService.ExportDataTable(data);
             }
 
             catch (Exception ex)
             {
-                _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
+                ErrorLogger.LogError(ex);
             }
         }
 

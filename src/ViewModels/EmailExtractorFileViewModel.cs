@@ -273,12 +273,13 @@ namespace Email_Manager_Pro.ViewModels
                     exportDataTable.Rows.Add(row);
                 }
 
-                // Export failures are logged and shown to the user by the catch below.
-                await FileAndFolderService.ExportDataTable(exportDataTable);
+                // ExportDataTable shows the user a file it cannot write; the catch below logs the
+                // rest.
+                FileAndFolderService.ExportDataTable(exportDataTable);
             }
             catch (Exception ex)
             {
-                _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
+                ErrorLogger.LogError(ex);
             }
         }
 

@@ -263,7 +263,8 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
         }
         catch (Exception ex)
         {
-            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
+            // ExportDataTable shows the user a file it cannot write; the rest is only logged.
+            ErrorLogger.LogError(ex);
         }
     }
     #endregion

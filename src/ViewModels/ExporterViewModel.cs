@@ -38,7 +38,7 @@ public partial class ExporterViewModel : ObservableObject, ISaveDefaultData
     public ExporterViewModel()
     {
         StartSearchCommand = new RelayCommand(StartSearch); //StartSearchButton
-        ExportEmailCommand = new AsyncRelayCommand(ExportEmail, CanExport); //ExportTxTFileButton
+        ExportEmailCommand = new RelayCommand(ExportEmail, CanExport); //ExportTxTFileButton
         AddMoreRowCommand = new RelayCommand(AddMoreRow);
 
         LoadDefaultData();
@@ -69,16 +69,9 @@ public partial class ExporterViewModel : ObservableObject, ISaveDefaultData
         return EmailListDataGrid.Rows.Count > 0;
     }
 
-    private async Task ExportEmail()
+    private void ExportEmail()
     {
-        try
-        {
-            await FileAndFolderService.ExportDataTable(EmailListDataGrid);
-        }
-        catch (Exception ex)
-        {
-            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
-        }
+        FileAndFolderService.ExportDataTable(EmailListDataGrid);
     }
 
     private void LoadDefaultData()

@@ -505,11 +505,11 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
                 dataTable.Rows.Add(newRow);
             }
 
-            await FileAndFolderService.ExportDataTable(dataTable);
+            FileAndFolderService.ExportDataTable(dataTable);
         }
         catch (Exception e)
         {
-            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", e);
+            ErrorLogger.LogError(e);
         }
     }
 

@@ -26,7 +26,8 @@ public class FileAndFolderService
 
     /// <summary>
     /// Asks where to save, then writes the column names and every row, quoting fields as CSV
-    /// needs. Nothing is written when the user cancels.
+    /// needs. Nothing is written when the user cancels. A file that cannot be written is reported
+    /// to the user here, because the screens start the export without awaiting it.
     /// </summary>
     public static async Task ExportDataTable(DataTable dataTable)
     {
@@ -37,14 +38,21 @@ public class FileAndFolderService
         };
         if (dialog.ShowDialog() != true) return;
 
-        await using var writer = new StreamWriter(dialog.FileName);
-        await using var csv = new CsvWriter(writer, CultureInfo.InvariantCulture);
-        foreach (DataColumn column in dataTable.Columns) csv.WriteField(column.ColumnName);
-        await csv.NextRecordAsync();
-        foreach (DataRow row in dataTable.Rows)
+        try
         {
-            foreach (var value in row.ItemArray) csv.WriteField(value?.ToString());
+            await using var writer = new StreamWriter(dialog.FileName);
+            await using var csv = new CsvWriter(writer, CultureInfo.InvariantCulture);
+            foreach (DataColumn column in dataTable.Columns) csv.WriteField(column.ColumnName);
             await csv.NextRecordAsync();
+            foreach (DataRow row in dataTable.Rows)
+            {
+                foreach (var value in row.ItemArray) csv.WriteField(value?.ToString());
+                await csv.NextRecordAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            _ = ErrorLogger.KnownErrorAndLogError("An error occurred while exporting the file", ex);
         }
     }
 
