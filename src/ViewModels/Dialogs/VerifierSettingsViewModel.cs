@@ -64,8 +64,8 @@ namespace Email_Manager_Pro.ViewModels.Dialogs
         #region Defining data
         /// <summary>
         /// Each field gets a generated property that raises change notifications; LoadDefaultData
-        /// overwrites every initializer here before the constructor returns, so the values shown on
-        /// open come from its fallbacks, not these.
+        /// overwrites every initializer here but the test results (the Pass and PassColor fields)
+        /// before the constructor returns, so the values shown on open come from its fallbacks.
         /// </summary>
         [ObservableProperty]
         private int imapDelay = 120;
@@ -179,7 +179,7 @@ namespace Email_Manager_Pro.ViewModels.Dialogs
 
             var smtpPortInDatabase = UserSaveDataService.RetrieveUserData("verifierSettingsSmtpPortValue");
             // A stored "587" gives 587; a missing or non-numeric value such as "abc" gives 465.
-            SmtpPort = int.TryParse(smtpPortInDatabase, out var data1) ? data1 : 465;
+            SmtpPort = int.TryParse(smtpPortInDatabase, out var smtpPortValue) ? smtpPortValue : 465;
 
             var smtpUsernameInDatabase = UserSaveDataService.RetrieveUserData("verifierSettingsSmtpUsernameValue");
             SmtpUsername = string.IsNullOrEmpty(smtpUsernameInDatabase) ? "sample@email.com" : smtpUsernameInDatabase;
@@ -196,7 +196,7 @@ namespace Email_Manager_Pro.ViewModels.Dialogs
             var smtpUseSslInDatabase = UserSaveDataService.RetrieveUserData("verifierSettingsSmtpUseSslValue");
             // Only the exact text "True" gives true, so when nothing is stored yet the box loads
             // unticked, even though the field initializer is true.
-            SmtpUseSsl = smtpUseSslInDatabase == "True" ? true : false;
+            SmtpUseSsl = smtpUseSslInDatabase == "True";
 
             var imapServerInDatabase = UserSaveDataService.RetrieveUserData("verifierSettingsImapServerValue");
             ImapServer = string.IsNullOrEmpty(imapServerInDatabase) ? "host.email.com" : imapServerInDatabase;
@@ -211,11 +211,11 @@ namespace Email_Manager_Pro.ViewModels.Dialogs
             ImapPassword = string.IsNullOrEmpty(imapPasswordInDatabase) ? "Password" : imapPasswordInDatabase;
 
             var imapUseSslInDatabase = UserSaveDataService.RetrieveUserData("verifierSettingsImapUseSslValue");
-            ImapUseSsl = imapUseSslInDatabase == "True" ? true : false;
+            ImapUseSsl = imapUseSslInDatabase == "True";
 
             var imapDelayInDatabase = UserSaveDataService.RetrieveUserData("verifierSettingsImapDelayValue");
             // Same parsing as the ports; anything non-numeric gives 120.
-            ImapDelay = int.TryParse(imapDelayInDatabase, out var data) ? data : 120;
+            ImapDelay = int.TryParse(imapDelayInDatabase, out var imapDelayValue) ? imapDelayValue : 120;
         }
         #endregion
 
@@ -227,11 +227,8 @@ namespace Email_Manager_Pro.ViewModels.Dialogs
         {
             // Builds fresh objects from the current property values so that later edits in the
             // dialog don't change what was saved.
-            SmtpSettings smtpSetting = new() { Server = SmtpServer, Port = SmtpPort, UseSsl = SmtpUseSsl, Username = SmtpUsername, Password = SmtpPassword, FromAddress = SmtpFromEmail, FromName = SmtpFromName };
-            ImapSettings imapSetting = new() { Server = ImapServer, Port = ImapPort, UseSsl = ImapUseSsl, Username = ImapUsername, Password = ImapPassword, Delay = ImapDelay };
-
-            CurrentSmtpSettings = smtpSetting;
-            CurrentImapSettings = imapSetting;
+            CurrentSmtpSettings = new SmtpSettings { Server = SmtpServer, Port = SmtpPort, UseSsl = SmtpUseSsl, Username = SmtpUsername, Password = SmtpPassword, FromAddress = SmtpFromEmail, FromName = SmtpFromName };
+            CurrentImapSettings = new ImapSettings { Server = ImapServer, Port = ImapPort, UseSsl = ImapUseSsl, Username = ImapUsername, Password = ImapPassword, Delay = ImapDelay };
 
             // Writes the same values to storage so the next dialog opened loads them.
             SaveDefaultData();

@@ -39,7 +39,7 @@ namespace Email_Manager_Pro.Views.Dialogs
             var selectedItem = (string)SettingsMenu.SelectedItem;
             // Guards against the handler running before InitializeComponent has assigned
             // SettingsFrame.
-            if ((SettingsFrame is not null))
+            if (SettingsFrame is not null)
             {
                 // Cases must match the list's string items exactly; any other value, including
                 // null when nothing is selected, leaves the current page in place.
