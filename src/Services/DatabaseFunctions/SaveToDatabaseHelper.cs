@@ -10,8 +10,6 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
 {
     internal class SaveToDatabaseHelper
     {
-        private readonly ManageDatabase manageDatabase = new ManageDatabase();
-
         /// <summary>
         /// Because the method is async void, callers cannot await the write or see its failure.
         /// Both columns always go into the map, even when provider or software is null or empty.

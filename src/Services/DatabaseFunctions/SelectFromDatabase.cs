@@ -51,7 +51,7 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
             List<SQLiteConnection> allConnections = [];
             // Each shard's reader and then its command, disposed in that order by the finally
             // block so that no statement keeps a shard file open.
-            List<IDisposable> allReaders = [];
+            List<IDisposable> readersAndCommands = [];
 
             try
             {
@@ -66,8 +66,8 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
 
                     SQLiteCommand command = new("SELECT * FROM Email_Data ORDER BY Email_Id ASC", connection);
                     SQLiteDataReader reader = command.ExecuteReader();
-                    allReaders.Add(reader);
-                    allReaders.Add(command);
+                    readersAndCommands.Add(reader);
+                    readersAndCommands.Add(command);
                     if (reader.HasRows)
                     {
                         // The column layout comes from the first shard that has rows, and rows
@@ -125,7 +125,7 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
             catch (Exception ex) { ErrorLogger.LogError(ex); }
             finally
             {
-                foreach (IDisposable item in allReaders) item.Dispose();
+                foreach (IDisposable item in readersAndCommands) item.Dispose();
                 foreach (SQLiteConnection conn in allConnections)
                 {
                     conn.Close();
@@ -335,8 +335,7 @@ namespace Email_Manager_Pro.Services.DatabaseFunctions
 
         private SQLiteCommand CreateSearchCommand(SQLiteConnection connection, string whereClause)
         {
-            string command = BuildCommandText(whereClause);
-            SQLiteCommand sqliteCommand = new(command, connection);
+            SQLiteCommand sqliteCommand = new(BuildCommandText(whereClause), connection);
             sqliteCommand.Parameters.AddWithValue("@ExportFrom", ExportFrom);
             sqliteCommand.Parameters.AddWithValue("@ExportTo", ExportTo);
             foreach (SQLiteParameter param in searchParameters)

@@ -55,7 +55,7 @@ namespace Email_Manager_Pro.Services.MailerFunctions
             {
                 // The tokens are found in the original template, not in the text as it is being
                 // filled. An empty pair {} does not match the pattern and stays as written.
-                foreach (Match match in Regex.Matches(message, @"\{([^}]+)\}").Cast<Match>())
+                foreach (Match match in Regex.Matches(message, @"\{([^}]+)\}"))
                 {
                     string columnName = match.Groups[1].Value;
                     string replacement = row.Field<string>(columnName);
@@ -102,7 +102,6 @@ namespace Email_Manager_Pro.Services.MailerFunctions
         {
             string server = currentSmtpServer.SmtpServer;
             int port = currentSmtpServer.SmtpPort;
-            bool socket = Convert.ToBoolean(currentSmtpServer.UseSsl);
             string username = currentSmtpServer.UserName;
             string password = currentSmtpServer.Password;
             // Set a shorter timeout of 10 seconds (adjust as needed)
@@ -114,7 +113,7 @@ namespace Email_Manager_Pro.Services.MailerFunctions
             }
             catch (OperationCanceledException)
             {
-                // The operation was intentionally canceled; propagate the cancellation.
+                // The 10-second connect and login timeout ran out; pass it on.
                 throw;
             }
             catch (Exception connectionError)
@@ -153,7 +152,7 @@ namespace Email_Manager_Pro.Services.MailerFunctions
             return emailMessage;
         }
 
-        // Retrieve settings: number of threads, subject, attachment.
+        // Sends every row of the table, one worker per SMTP account.
         public async Task SendEmailFunction(
             ObservableCollection<SmtpSettingModel> smtpSettingsCollection,
             DataTable allEmailDataTable,
