@@ -78,7 +78,7 @@ public partial class DatabaseViewModel : ObservableObject, ISaveDefaultData
     {
         try
         {
-            CurrentPage = ++CurrentPage;
+            CurrentPage++;
             LoadEmailsForCurrentPage();
         }
         catch (Exception exception)
@@ -95,8 +95,7 @@ public partial class DatabaseViewModel : ObservableObject, ISaveDefaultData
 
     private void LoadDefaultData()
     {
-        var pageSizeText = UserSaveDataService.RetrieveUserData("databasePageSizeValue");
-        PageSize = int.TryParse(pageSizeText, out var pageSize) ? pageSize : 100;
+        PageSize = int.TryParse(UserSaveDataService.RetrieveUserData("databasePageSizeValue"), out var pageSize) ? pageSize : 100;
     }
 
     /// <summary>
@@ -106,7 +105,7 @@ public partial class DatabaseViewModel : ObservableObject, ISaveDefaultData
     {
         try
         {
-            CurrentPage = --CurrentPage;
+            CurrentPage--;
             LoadEmailsForCurrentPage();
         }
         catch (Exception exception)

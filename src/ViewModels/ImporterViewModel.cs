@@ -580,16 +580,16 @@ namespace Email_Manager_Pro.ViewModels
                     if (textBlock != null && comboBox != null && comboBox.SelectedItem != null)
                     {
                         string csvHeader = textBlock.Text;
-                        string table = comboBox.SelectedItem.ToString();
+                        string databaseColumn = comboBox.SelectedItem.ToString();
                         // The comparison with "Email_Tag" is case-sensitive. If a file column is
                         // mapped to it, the custom tag prompt is skipped.
-                        if (table == "Email_Tag")
+                        if (databaseColumn == "Email_Tag")
                         {
                             hasTagColumn = true;
                         }
                         // The mapping is keyed by header text, so when two file columns share a
                         // header, the later row's selection replaces the earlier one.
-                        mappings[csvHeader] = table;
+                        mappings[csvHeader] = databaseColumn;
                     }
                 }
 

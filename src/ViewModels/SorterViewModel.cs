@@ -166,8 +166,7 @@ namespace Email_Manager_Pro.ViewModels
 
         public void LoadInitialContent()
         {
-            int currentThreads = Environment.ProcessorCount * 4;
-            ThreadCount = currentThreads;
+            ThreadCount = Environment.ProcessorCount * 4;
         }
 
         private void NotifyAppButton()
@@ -260,20 +259,20 @@ namespace Email_Manager_Pro.ViewModels
                 // Files are appended to, not replaced, so exporting twice into the same folder
                 // repeats every line. Rows that were never processed keep the provider Pending and
                 // end up in Pending.txt.
-                foreach (var email in SortedDataItems)
+                foreach (var item in SortedDataItems)
                 {
-                    if (!string.IsNullOrEmpty(email.SorterProvider))
+                    if (!string.IsNullOrEmpty(item.SorterProvider))
                     {
-                        string providerPath = Path.Combine(SaveFolderLocation, email.SorterProvider + ".txt");
-                        await File.AppendAllTextAsync(providerPath, email.Email + Environment.NewLine);
+                        string providerPath = Path.Combine(SaveFolderLocation, item.SorterProvider + ".txt");
+                        await File.AppendAllTextAsync(providerPath, item.Email + Environment.NewLine);
 
                         // Software files go into the same folder as the provider files, so a
                         // software name equal to a provider name shares that file.
-                        if (!string.IsNullOrEmpty(email.SorterSoftware))
+                        if (!string.IsNullOrEmpty(item.SorterSoftware))
                         {
 
-                            string softwarePath = Path.Combine(SaveFolderLocation, email.SorterSoftware + ".txt");
-                            await File.AppendAllTextAsync(softwarePath, email.Email + Environment.NewLine);
+                            string softwarePath = Path.Combine(SaveFolderLocation, item.SorterSoftware + ".txt");
+                            await File.AppendAllTextAsync(softwarePath, item.Email + Environment.NewLine);
                         }
                     }
                 }
@@ -359,8 +358,7 @@ namespace Email_Manager_Pro.ViewModels
                 SortedDataItems.Clear();
 
                 var dialog = new SorterDatabaseSelector();
-                bool? result = dialog.ShowDialog();
-                if (result != true)
+                if (dialog.ShowDialog() != true)
                     return;
 
                 var emailsTable = dialog.Emails;
@@ -411,8 +409,6 @@ namespace Email_Manager_Pro.ViewModels
                 Sorting = true;
                 NotifyAppButton();
                 timerService.StartTimer();
-
-                var listResult = new ConcurrentBag<(string, string, string)>();
 
                 CustomDialogService.ShowMessage("Sorting Started.");
 
@@ -466,7 +462,6 @@ namespace Email_Manager_Pro.ViewModels
                                 // Each result is written to the database as soon as it arrives, so
                                 // a cancelled run keeps what already finished.
                                 saveToDatabaseHelper.InsertIntoSorterData(email, provider, software);
-                                listResult.Add((email, provider, software));
 
                                 // The row is updated on the UI thread without awaiting it, so the
                                 // worker moves straight on to the next email.

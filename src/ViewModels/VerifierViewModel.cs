@@ -33,10 +33,9 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
     private readonly FileAndFolderService fileAndFolderService = new();
 
     /// <summary>
-    /// In the code shown, this bag serves only as the lock object in UpdateCounters, so parallel
-    /// workers cannot lose increments.
+    /// The lock in UpdateCounters, so parallel workers cannot lose increments.
     /// </summary>
-    private readonly ConcurrentBag<(string email, int statusCode, string server)> listResult = [];
+    private readonly object counterLock = new();
 
     private readonly SaveToDatabaseHelper saveToDatabaseHelper = new();
 
@@ -286,7 +285,7 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
         // and 5 is Invalid. The same threshold is used in UpdateVerificationResults and
         // UpdateCounters.
         saveToDatabaseHelper.InsertIntoVerifierData(email, statusCode,
-            statusCode > 5 ? "Valid" : "Invalid", emailServer, verifierResponses);
+            statusCode > VerifierFunction.Unverified ? "Valid" : "Invalid", emailServer, verifierResponses);
 
         // The update is queued to the UI thread without awaiting it, so the counters below may
         // change before the row shows its result.
@@ -311,7 +310,7 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
         if (existingItem != null)
         {
             existingItem.VerifierCode = statusCode;
-            existingItem.VerifierValidity = statusCode > 5 ? "Valid" : "Invalid";
+            existingItem.VerifierValidity = statusCode > VerifierFunction.Unverified ? "Valid" : "Invalid";
             existingItem.VerifierServer = server;
             existingItem.VerifierResponses = verifierResponses;
         }
@@ -325,7 +324,7 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
                 Email = email,
                 VerifierCode = statusCode,
                 VerifierResponses = verifierResponses,
-                VerifierValidity = statusCode > 5 ? "Valid" : "Invalid",
+                VerifierValidity = statusCode > VerifierFunction.Unverified ? "Valid" : "Invalid",
                 VerifierServer = server,
             });
         }
@@ -333,12 +332,12 @@ public partial class VerifierViewModel : ObservableObject, IVerifierServiceContr
 
     private void UpdateCounters(int statusCode)
     {
-        lock (listResult)
+        lock (counterLock)
         {
             // Counter, ValidEmail and InvalidEmail are changed from worker threads; the lock keeps
             // the three increments consistent with each other.
             Counter++;
-            if (statusCode > 5)
+            if (statusCode > VerifierFunction.Unverified)
                 ValidEmail++;
             else
                 InvalidEmail++;
