@@ -123,12 +123,11 @@ namespace Email_Manager_Pro.ViewModels
         }
 
         /// <summary>
-        /// Raises the change notification explicitly after the increment.
+        /// The generated property setter raises PropertyChanged on each increment.
         /// </summary>
         public void IncrementNumberOfInboxSearched()
         {
             NumberOfInboxSearched++;
-            OnPropertyChanged(nameof(NumberOfInboxSearched));
         }
 
 
@@ -191,10 +190,6 @@ namespace Email_Manager_Pro.ViewModels
                         continue; // Skip to the next iteration
                     }
 
-                    // Copies the loop variable so that each task's lambda works on its own
-                    // account.
-                    var currentServer = server;
-
                     // Create a task for each server search, passing the CancellationToken
                     var searchTask = Task.Run(async () =>
                     {
@@ -211,16 +206,16 @@ namespace Email_Manager_Pro.ViewModels
 
                             // Type 1 searches over IMAP and type 2 over POP; both take the host
                             // and port from the ImapServer and ImapPort fields.
-                            switch (currentServer.ServerType)
+                            switch (server.ServerType)
                             {
                                 case 1:
-                                    await searchAccountService.SearchWithImap(currentServer.ImapServer,
-                                        currentServer.ImapPort, currentServer.UserName, currentServer.Password,
+                                    await searchAccountService.SearchWithImap(server.ImapServer,
+                                        server.ImapPort, server.UserName, server.Password,
                                         IsSearchBodyChecked, token); // Pass the token
                                     break;
                                 case 2:
-                                    await searchAccountService.SearchWithPop(currentServer.ImapServer,
-                                        currentServer.ImapPort, currentServer.UserName, currentServer.Password,
+                                    await searchAccountService.SearchWithPop(server.ImapServer,
+                                        server.ImapPort, server.UserName, server.Password,
                                         IsSearchBodyChecked, token); // Pass the token
                                     break;
                                 default:
@@ -235,7 +230,7 @@ namespace Email_Manager_Pro.ViewModels
                         catch (Exception ex)
                         {
                             ErrorLogger.LogError(ex);
-                            CustomDialogService.ShowMessage($"Error searching server {currentServer.ImapServer}: {ex.Message}");
+                            CustomDialogService.ShowMessage($"Error searching server {server.ImapServer}: {ex.Message}");
                         }
                     }, token); // Pass the token to Task.Run
 

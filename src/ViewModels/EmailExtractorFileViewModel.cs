@@ -26,7 +26,6 @@ namespace Email_Manager_Pro.ViewModels
     /// </summary>
     public partial class EmailExtractorFileViewModel : ObservableObject, IFileSearchServiceContract, ITimerServiceContract, ISaveDefaultData
     {
-        private readonly CustomDialogService customDialogService = new();
         private readonly FileAndFolderService fileAndFolderService = new();
         private readonly SaveToDatabaseHelper saveToDatabaseHelper = new();
         /// <summary>
@@ -173,7 +172,7 @@ namespace Email_Manager_Pro.ViewModels
         }
 
         /// <summary>
-        /// Saves the default data before closing the application.
+        /// Nothing is saved for this screen; ISaveDefaultData asks for the method.
         /// </summary>
         public void SaveDefaultData()
         {
@@ -196,8 +195,8 @@ namespace Email_Manager_Pro.ViewModels
                     CustomDialogService.ShowMessage("Please select a file or folder.");
 
                     // This early return, and the one for an invalid path, still pass through
-                    // finally. That finally clears the source and calls StopTimer, even though the
-                    // timer was never started.
+                    // finally. That finally clears the source and calls StopTimer; for this return
+                    // the timer was never started.
                     return;
                 }
 
@@ -399,7 +398,7 @@ namespace Email_Manager_Pro.ViewModels
         }
 
         /// <summary>
-        /// Loads the default data when the ViewModel is initialized.
+        /// Nothing is loaded for this screen.
         /// </summary>
         private void LoadDefaultData()
         {

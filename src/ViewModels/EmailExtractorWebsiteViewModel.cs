@@ -27,7 +27,6 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
                                                       ISaveDefaultData
 {
     #region === Private Fields ===
-    private readonly CustomDialogService customDialogService = new();
     /// <summary>
     /// Works as a thread-safe set; the byte value is never read. TryAdd returns false for an
     /// address already present, so each address is shown once per search. It is also the lock
@@ -37,7 +36,6 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
     private readonly TimerService timerService;
     private readonly WebsiteSearchService websiteService;
     private readonly SaveToDatabaseHelper saveToDatabaseHelper = new();
-    private readonly FileAndFolderService fileAndFolderService = new();
     /// <summary>
     /// Created at the start of each search, then disposed and set to null in its finally block.
     /// When no search is running it is null, so the ?. in StopSearchAction does nothing.
@@ -119,7 +117,7 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
         UserSaveDataService.SaveUserData("emailExtractorWebsiteKeywordsList", KeywordsList);
     }
 
-    // Method to check if the URL has email addresses.
+    // Numbers, stores and shows each new address found on a page.
     public void UrlHasEmail(
         List<string> emailResult,
         string mainUrl,
@@ -136,7 +134,7 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
                 int no;
                 lock (processedEmails) no = ++Counter;
 
-                // Create a new ExtractorData item to hold the search result.
+                // Create a FoundEmailModel to hold the search result.
                 var emailModel = new FoundEmailModel
                 {
                     No = no,

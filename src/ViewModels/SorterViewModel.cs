@@ -98,8 +98,6 @@ namespace Email_Manager_Pro.ViewModels
         /// </summary>
         private readonly List<string> allEmailLines = [];
 
-        private readonly CustomDialogService customDialogService = new();
-
         private readonly FileAndFolderService fileAndFolderService = new();
 
         private readonly SaveToDatabaseHelper saveToDatabaseHelper = new();

@@ -22,8 +22,6 @@ namespace Email_Manager_Pro.ViewModels
 
         private readonly StringBuilder csvContent = new();
 
-        private readonly CustomDialogService customDialogService = new();
-
         private readonly FileAndFolderService fileAndFolderService = new();
 
         #endregion Private Fields

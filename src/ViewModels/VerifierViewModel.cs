@@ -28,8 +28,6 @@ namespace Email_Manager_Pro.ViewModels;
 public partial class VerifierViewModel : ObservableObject, IVerifierServiceContract, ITimerServiceContract,
     ISaveDefaultData
 {
-    private readonly CustomDialogService customDialogService = new();
-
     private readonly FileAndFolderService fileAndFolderService = new();
 
     /// <summary>

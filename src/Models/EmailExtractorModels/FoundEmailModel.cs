@@ -1,5 +1,5 @@
 /*
- * Records one address found while crawling, with the url, server or file it came from.
+ * Records one address found by an extractor, with the url, server or file it came from.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 

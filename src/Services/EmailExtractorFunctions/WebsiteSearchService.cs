@@ -31,7 +31,8 @@ internal partial class WebsiteSearchService
 
     public async Task StartWebsiteSearch(List<string> urls, int depthToSearch, int threadCount, CancellationToken cancellationToken)
     {
-        // Pages already queued, by address without fragment; it is only touched under its own lock.
+        // Pages already queued, by address without fragment; the parallel pages touch it only
+        // under its own lock.
         var seen = new HashSet<string>();
         var level = new List<(Uri Page, string MainUrl)>();
         foreach (var mainUrl in urls.Select(url => url.Trim()).Where(url => url.Length > 0))
