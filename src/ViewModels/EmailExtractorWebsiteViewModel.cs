@@ -29,10 +29,13 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
     #region === Private Fields ===
     /// <summary>
     /// Works as a thread-safe set; the byte value is never read. TryAdd returns false for an
-    /// address already present, so each address is shown once per search. It is also the lock
-    /// under which the parallel page searches number the addresses.
+    /// address already present, so each address is shown once per search.
     /// </summary>
     private readonly ConcurrentDictionary<string, byte> processedEmails = new();
+    /// <summary>
+    /// Taken while an address is numbered, because the pages are searched in parallel.
+    /// </summary>
+    private readonly object counterLock = new();
     private readonly TimerService timerService;
     private readonly WebsiteSearchService websiteService;
     private readonly SaveToDatabaseHelper saveToDatabaseHelper = new();
@@ -132,7 +135,7 @@ public partial class EmailExtractorWebsiteViewModel : ObservableObject,
                 // the dispatcher because the bound collection must change on the UI thread, and
                 // that add is not awaited.
                 int no;
-                lock (processedEmails) no = ++Counter;
+                lock (counterLock) no = ++Counter;
 
                 // Create a FoundEmailModel to hold the search result.
                 var emailModel = new FoundEmailModel

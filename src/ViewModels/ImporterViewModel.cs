@@ -29,10 +29,13 @@ namespace Email_Manager_Pro.ViewModels
         /// <summary>
         /// ConcurrentBag allows adds from several threads at once. It starts with an "email" entry
         /// added by LoadInitialContent, so a count of 1 means no new address has been recorded.
-        /// It is emptied and seeded again at the start of each import, and is also the lock under
-        /// which the parallel row writes count.
+        /// It is emptied and seeded again at the start of each import.
         /// </summary>
         private readonly ConcurrentBag<string> newEmailList = new();
+        /// <summary>
+        /// Taken while a counter is raised, because the rows are written in parallel.
+        /// </summary>
+        private readonly object counterLock = new();
         /// <summary>
         /// Database column names are read at construction, and the Id column is included; a column
         /// made by the add-column button is added. Every mapping combo box uses this same
@@ -160,12 +163,12 @@ namespace Email_Manager_Pro.ViewModels
 
         public void IncrementNumberOfEmailImported()
         {
-            lock (newEmailList) Counter++;
+            lock (counterLock) Counter++;
         }
 
         public void IncrementNumberOfBadEmails()
         {
-            lock (newEmailList) BadEmail++;
+            lock (counterLock) BadEmail++;
         }
 
         /// <summary>
@@ -187,7 +190,7 @@ namespace Email_Manager_Pro.ViewModels
 
         public void UpdateNewEmail(string email)
         {
-            lock (newEmailList) NewEmailCount++;
+            lock (counterLock) NewEmailCount++;
             newEmailList.Add(email);
         }
 
